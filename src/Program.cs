@@ -117,7 +117,7 @@ namespace start {
                 foreach (System.Diagnostics.Process p in ps) { p.Kill(); }
 
                 //存在服务器上有新版本的情况下
-                string newName = "Update\\" + jo["new"]["token"].ToString() + ".exe";
+                string newName = System.IO.Path.Combine("Update", jo["new"]["token"].ToString() + ".exe");
                 if (System.IO.File.Exists(newName) && jo["new"]["token"].ToString().ToLower() == GetFileMD5(newName)) {
                     try { System.Diagnostics.Process.Start(newName); return false; } catch { return true; }
                 }
@@ -127,9 +127,8 @@ namespace start {
                 di.url = jo["new"]["url"].ToString();
                 System.Threading.Thread ttt = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(Download));
                 ttt.IsBackground = true;
-                ttt.Start(di);
 
-                uf = new UpdateForm(); uf.ShowDialog();
+                uf = new UpdateForm(); uf.Shown += delegate { ttt.Start(di); }; uf.ShowDialog();
 
                 if (System.IO.File.Exists(newName) && jo["new"]["token"].ToString().ToLower() == GetFileMD5(newName)) {
                     try { System.Diagnostics.Process.Start(newName); return false; } catch { }
@@ -145,7 +144,7 @@ namespace start {
                 System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString());
                 System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)req.GetResponse();
                 System.IO.Stream stm = res.GetResponseStream();
-                System.IO.Stream fs = new System.IO.FileStream("Update\\" + di.token + ".exe", System.IO.FileMode.Create);
+                System.IO.Stream fs = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create);
                 byte[] bytes = new byte[1024];
                 int i = stm.Read(bytes, 0, bytes.Length);
                 while (i > 0) { fs.Write(bytes, 0, i); i = stm.Read(bytes, 0, bytes.Length); }
