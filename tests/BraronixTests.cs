@@ -8,12 +8,14 @@ namespace tests {
     public class BraronixTests : IDisposable {
 
         private readonly string home = Environment.CurrentDirectory;
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
         public BraronixTests() {
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            Environment.CurrentDirectory = dir;
         }
         public void Dispose() {
             Environment.CurrentDirectory = home;
+            Directory.Delete(dir, true);
         }
 
         [Fact]
