@@ -142,14 +142,15 @@ namespace start {
             try {
                 if (!System.IO.Directory.Exists("Update")) { System.IO.Directory.CreateDirectory("Update"); }
                 System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString());
-                System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)req.GetResponse();
-                System.IO.Stream stm = res.GetResponseStream();
-                System.IO.Stream fs = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create);
-                byte[] bytes = new byte[1024];
-                int i = stm.Read(bytes, 0, bytes.Length);
-                while (i > 0) { fs.Write(bytes, 0, i); i = stm.Read(bytes, 0, bytes.Length); }
-                fs.Close();
-                stm.Close();
+                using (System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)req.GetResponse())
+                using (System.IO.Stream stm = res.GetResponseStream())
+                using (System.IO.Stream fs = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create)) {
+                    byte[] bytes = new byte[1024];
+                    int i = stm.Read(bytes, 0, bytes.Length);
+                    while (i > 0) { fs.Write(bytes, 0, i); i = stm.Read(bytes, 0, bytes.Length); }
+                    fs.Close();
+                    stm.Close();
+                }
             } catch { }
             braronix.Common.LogWrite("complete download", true);
             uf.Invoke(new Action_Handler(uf.Close));
