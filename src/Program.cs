@@ -125,10 +125,10 @@ namespace start {
                 DownloadInfo di = new DownloadInfo();
                 di.token = jo["new"]["token"].ToString();
                 di.url = jo["new"]["url"].ToString();
-                System.Threading.Thread ttt = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(Download));
-                ttt.IsBackground = true;
+                System.Threading.Thread downloadThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(Download));
+                downloadThread.IsBackground = true;
 
-                uf = new UpdateForm(); uf.Shown += delegate { ttt.Start(di); }; uf.ShowDialog();
+                uf = new UpdateForm(); uf.Shown += delegate { downloadThread.Start(di); }; uf.ShowDialog();
 
                 if (System.IO.File.Exists(newName) && jo["new"]["token"].ToString().ToLower() == GetFileMD5(newName)) {
                     try { System.Diagnostics.Process.Start(newName); return false; } catch { }
