@@ -72,9 +72,6 @@ namespace start {
                 MessageBox.Show(braronix.Lang.GetString("register_error_IEQRM1"));
             } else {
 
-                try {
-                } catch { }
-
                 if (System.IO.File.Exists("client_qrmaster.exe")) {
                     if (!Update("http://clients.example/Home/WindowsClient/version", "client_qrmaster", "1.0.2.3")) {
                         braronix.Common.LogWrite("exit start", true);
