@@ -138,8 +138,8 @@ namespace start {
             DownloadInfo di = (DownloadInfo)p;
             try {
                 if (!System.IO.Directory.Exists("Update")) { System.IO.Directory.CreateDirectory("Update"); }
-                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString());
-                using (System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)req.GetResponse())
+                System.Net.WebRequest req = System.Net.WebRequest.Create(di.url + "?" + Guid.NewGuid().ToString());
+                using (System.Net.WebResponse res = req.GetResponse())
                 using (System.IO.Stream stm = res.GetResponseStream())
                 using (System.IO.Stream fs = new System.IO.FileStream(System.IO.Path.Combine("Update", di.token + ".exe"), System.IO.FileMode.Create)) {
                     byte[] bytes = new byte[1024];
